@@ -35,15 +35,18 @@ namespace RealtimeVideoProjector
         /// <summary>
         /// event type
         /// </summary>
+        [DataMember]
         public int EventType;
         /// <summary>
         /// data of the event
         /// </summary>
+        [DataMember]
         public String eventData;
 
         /// <summary>
         /// id of the event
         /// </summary>
+        [DataMember]
         public Guid id;
         public EventInformation()
         {

@@ -20,7 +20,6 @@ namespace VideoBas
 	{
 		private static Thread thread;
 		private static ManualResetEvent splashStart;
-		private static System.Windows.Interop.WindowInteropHelper wih;
 		private static int routing;
 
 		/// <summary>
