@@ -19,7 +19,7 @@ namespace RealtimeVideoProjector
         Stream mystream;
         int framecount = 0;
         int currentframe = 0;
-        int fps;
+        float fps;
         double frameDur;
         long[] frames;
         byte[] copybuffer;
@@ -80,7 +80,7 @@ namespace RealtimeVideoProjector
 
                     ms.Seek(0, SeekOrigin.Begin); 
                     ms.Read(framerate, 0, 4);
-                    fps = BitConverter.ToInt32(framerate, 0);
+                    fps = BitConverter.ToSingle(framerate, 0);
                     ms.Read(framerate, 0, 4);
                     framecount = BitConverter.ToInt32(framerate, 0);
                     frames = new long[framecount];
@@ -122,7 +122,7 @@ namespace RealtimeVideoProjector
                     byte[] offset = new byte[8];
 
                     mystream.Read(framerate, 0, 4);
-                    fps = BitConverter.ToInt32(framerate, 0);
+                    fps = BitConverter.ToSingle(framerate, 0);
                     mystream.Read(framerate, 0, 4);
                     framecount = BitConverter.ToInt32(framerate, 0);
                     frames = new long[framecount];

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 
@@ -6,9 +7,27 @@ namespace RealtimeVideoProjector
 {
     public class RealtimeVideoProjectorService : IVideoProjectorService
     {
+        /// <summary>
+        /// The files being uploaded, by video name; they stay open across calls.
+        /// </summary>
+        private static readonly Dictionary<string, FileStream> uploads = new Dictionary<string, FileStream>();
+
+        public int CreateVideoPackage(string videoName)
+        {
+            uploads[videoName] = new FileStream(Path.Combine(Settings.Path, videoName), FileMode.Create);
+            return 0;
+        }
 
         public int AttachDataPackage(string videoName, byte[] data)
         {
+            uploads[videoName].Write(data, 0, data.Length);
+            return 0;
+        }
+
+        public int FinishVideoPackage(string videoName)
+        {
+            uploads[videoName].Close();
+            uploads.Remove(videoName);
             return 0;
         }
 
