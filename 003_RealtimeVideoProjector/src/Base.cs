@@ -94,28 +94,17 @@ namespace RealtimeVideoProjector
         /// </summary>
         public static void StageSetScreen(int screen, bool windowed, IntPtr parent)
         {
-            System.Drawing.Rectangle bounds = System.Windows.Forms.Screen.AllScreens[screen].Bounds;
-            // Read before moving: the stage's own handlers store its position and size as it moves.
-            int x = Settings.WinPosX, y = Settings.WinPosY, width = Settings.WinSizeX, height = Settings.WinSizeY;
+            // Taken before moving: the stage's own handlers store its position and size as it moves.
+            System.Drawing.Rectangle place = windowed
+                ? new System.Drawing.Rectangle(Settings.WinPosX, Settings.WinPosY, Settings.WinSizeX, Settings.WinSizeY)
+                : System.Windows.Forms.Screen.AllScreens[screen].Bounds;
             stage.WindowState = WindowState.Normal;
-            if (windowed)
-            {
-                stage.WindowStyle = WindowStyle.SingleBorderWindow;
-                stage.ResizeMode = ResizeMode.CanResize;
-                stage.Left = x;
-                stage.Top = y;
-                stage.Width = width;
-                stage.Height = height;
-            }
-            else
-            {
-                stage.WindowStyle = WindowStyle.None;
-                stage.ResizeMode = ResizeMode.NoResize;
-                stage.Left = bounds.Left;
-                stage.Top = bounds.Top;
-                stage.Width = bounds.Width;
-                stage.Height = bounds.Height;
-            }
+            stage.WindowStyle = windowed ? WindowStyle.SingleBorderWindow : WindowStyle.None;
+            stage.ResizeMode = windowed ? ResizeMode.CanResize : ResizeMode.NoResize;
+            stage.Left = place.Left;
+            stage.Top = place.Top;
+            stage.Width = place.Width;
+            stage.Height = place.Height;
         }
 
         public static string StageGetScreens()
