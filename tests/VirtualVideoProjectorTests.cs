@@ -20,6 +20,21 @@ namespace RealtimeVideoProjector.Tests
         }
 
         [Fact]
+        public void CommandsReachEveryProjectorAndQueriesOnlyTheFirst()
+        {
+            var second = new RecordingProjector();
+            stage.AddProjector("second", second.Adapter());
+            projector.Answers["StageGetViewState"] = args => true;
+            second.Answers["StageGetViewState"] = args => false;
+            stage.StageReloadConfig();
+            stage.StageShow();
+
+            Assert.True(stage.StageGetViewState());
+            Assert.Equal(new[] { "StageReloadConfig", "StageShow", "StageGetViewState" }, projector.Calls.Select(c => c.Key));
+            Assert.Equal(new[] { "StageReloadConfig", "StageShow" }, second.Calls.Select(c => c.Key));
+        }
+
+        [Fact]
         public void ClipHandleReachesTheProjectorAsOneGuid()
         {
             projector.Answers["StagePlayVideo"] = args => true;

@@ -203,7 +203,8 @@ namespace VideoBas
 		/// </summary>
 		public static void StageReloadConfig()
 		{
-
+			if (localprojector == null) return;
+			localprojector.StageReloadConfig();
 		}
 
 

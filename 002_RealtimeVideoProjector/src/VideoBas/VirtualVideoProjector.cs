@@ -107,6 +107,11 @@ namespace VideoBas
 		#endregion
 
 		#region Stage
+		public void StageReloadConfig()
+		{
+			ForAll(p => p.StageReloadConfig());
+		}
+
 		public void StageShow()
 		{
 			ForAll(p => p.StageShow());
