@@ -52,14 +52,15 @@ namespace VideoBas
 			}
 
 			var instance = new VideoProjectorServiceAdapter(service);
-			if (localprojector == null)
+			if (localprojector != null)
 			{
-				// Only the first call creates the projector wrapper; later calls keep the existing
-				// one.
-				localprojector = new VirtualVideoProjector(1);
-				localprojectorName = "local";
-				localprojector.AddProjector("local", instance);
-            }
+				// CheckProcess has restarted the projector, so the wrapper with the old channel
+				// and clips is let go and a new one made.
+				localprojector.StageExit();
+			}
+			localprojector = new VirtualVideoProjector(1);
+			localprojectorName = "local";
+			localprojector.AddProjector("local", instance);
 
 		}
 
@@ -123,10 +124,10 @@ namespace VideoBas
 				{
 					Thread.Sleep(1000);
 
+					ChannelFactory<IVideoProjectorService> pipeFactory = null;
 					try
 					{
 						//WAIT FOR STARTUP and connection
-						ChannelFactory<IVideoProjectorService> pipeFactory = null;
 						EndpointAddress address = null;
 						string EndPoint = "net.pipe://localhost/RealtimeVideoProjectorService";
 						NetNamedPipeBinding NamedPipeBinding = new NetNamedPipeBinding();
@@ -145,6 +146,7 @@ namespace VideoBas
 					}
 					catch
 					{
+						if (pipeFactory != null) pipeFactory.Abort();
 					}
 				}
 				// num reaches 5 only when no ping succeeded, since a success breaks out earlier.
@@ -252,7 +254,7 @@ namespace VideoBas
 		/// </summary>
 		public static void StageExit()
 		{
-			if (LocalProcess != null)
+			if (LocalProcess != null && !LocalProcess.HasExited)
 			{
 				LocalProcess.Kill();
 			}
@@ -405,8 +407,7 @@ namespace VideoBas
 			else
 				handle = -1;
 			System.Threading.Thread.Sleep(500);
-			// Runs even when localprojector is null, which throws after the -1 handle was chosen.
-			localprojector.UpdateStrip(track, id);
+			if (localprojector != null) localprojector.UpdateStrip(track, id);
 			return handle;
 		}
 
@@ -750,9 +751,9 @@ namespace VideoBas
 			Font font = new Font("Arial", 8, FontStyle.Regular, GraphicsUnit.Point);
 			foreach (Screen s in allScreens)
 			{
-				// Screen bounds are scaled from the virtual desktop origin; monitors at negative
-				// coordinates are not shifted by the virtual screen's left or top.
-				RectangleF scaledRect = new RectangleF(s.Bounds.Left * zoomX, s.Bounds.Top * zoomY, s.Bounds.Width * zoomX, s.Bounds.Height * zoomY);
+				// Screen bounds are scaled from the virtual desktop's top left, so monitors at
+				// negative coordinates land inside the preview too.
+				RectangleF scaledRect = new RectangleF((s.Bounds.Left - SystemInformation.VirtualScreen.Left) * zoomX, (s.Bounds.Top - SystemInformation.VirtualScreen.Top) * zoomY, s.Bounds.Width * zoomX, s.Bounds.Height * zoomY);
 				graph.FillRectangle(Brushes.LightSteelBlue, origin.X + scaledRect.Left + 2, origin.Y + scaledRect.Top + 2, scaledRect.Width - 4, scaledRect.Height - 4);
 				graph.DrawRectangle(Pens.White, origin.X + scaledRect.Left + 2, origin.Y + scaledRect.Top + 2, scaledRect.Width - 4, scaledRect.Height - 4);
 				PointF labelPos = new PointF(origin.X + scaledRect.Left + (scaledRect.Width / 2), origin.Y + scaledRect.Top + (scaledRect.Height / 2));
@@ -766,6 +767,8 @@ namespace VideoBas
 				graph.DrawString(label, font, Brushes.White, new PointF(labelPos.X-txtSize.Width/2, labelPos.Y-txtSize.Height/2));
 
 			}
+			font.Dispose();
+			graph.Dispose();
 		}
 
 		public static void StageSetScreen(int screen, bool windowed, IntPtr parentWindowHandle)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Linq;
 using System.Text;
 using System.IO;
@@ -21,9 +22,9 @@ namespace VideoBas
 	{
 		/// <summary>
 		/// Frames handed over by RecordAddFrame wait here until the recording thread encodes them;
-		/// the queue has no lock, so one thread should add while only the recording thread removes.
+		/// the queue is safe for the adding thread and the recording thread at once.
 		/// </summary>
-		private static Queue<IntPtr> q;
+		private static ConcurrentQueue<IntPtr> q;
 
 
 		private static bool recordingEnabled;
@@ -89,7 +90,7 @@ namespace VideoBas
 			RecordBase.height = height;
 
 
-			q = new Queue<IntPtr>();
+			q = new ConcurrentQueue<IntPtr>();
 
 			recordingThread = new Thread(ThreadFunc);
 			SaveFileDialog saveFileDialog1 = new SaveFileDialog();
@@ -102,8 +103,8 @@ namespace VideoBas
 			msPerFrame = 1000 / (int)framerate;
 			frameTimespan = new TimeSpan(0, 0, 0, 0, msPerFrame);
 			// Pointer table size is fixed in the header, with 100 spare slots; for example, 60000
-			// ms at 40 ms gives 1500 + 100 = 1600 slots. Frames beyond that would index past the
-			// array.
+			// ms at 40 ms gives 1500 + 100 = 1600 slots. Frames beyond that are counted but not
+			// written.
 			int numPtrs = (int)((double)expectedLengthMS / msPerFrame + 100);
 			pointers = new ulong[numPtrs];
 			//Write Header
@@ -138,6 +139,9 @@ namespace VideoBas
 			}
 
 			hasAudio = false;
+			currentFrame = 0;
+			bufferIndex = 0;
+			audPointer = 0;
 		}
 		
 		/// <summary>
@@ -145,12 +149,18 @@ namespace VideoBas
 		/// </summary>
 		private static unsafe void ThreadFunc()
 		{
-			while (recordingEnabled)
+			// After RecordStop the frames still queued are written before the thread ends.
+			while (recordingEnabled || !q.IsEmpty)
 			{
 
-				if (q.Count > 0)
+				IntPtr p;
+				if (q.TryDequeue(out p))
 				{
-					IntPtr p = q.Dequeue();
+					if (currentFrame >= pointers.Length)
+					{
+						currentFrame++;
+						continue;
+					}
 
 					// The Bitmap wraps the queued buffer without copying, so the buffer must stay
 					// untouched until the frame is saved.
@@ -165,13 +175,14 @@ namespace VideoBas
 					BitmapData data = bmp.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
 
 					UInt64* extraPtr = (UInt64*)data.Scan0.ToPointer();
-					// Each 64-bit step covers two 32-bit pixels, so width*height/2 steps cover the
-					// image; with an odd pixel count the last pixel is skipped.
+					// Each 64-bit step covers two 32-bit pixels and sets both alpha bytes, so
+					// width*height/2 steps cover the image; with an odd pixel count the last pixel
+					// is skipped.
 					UInt64* maxPtr = extraPtr + (width * height) / 2;
 					//Fix alpha
 					while (extraPtr < maxPtr)
 					{
-						(*extraPtr++) |= 0xFF00000000000000;
+						(*extraPtr++) |= 0xFF000000FF000000;
 					}
 
 					bmp.UnlockBits(data);
@@ -194,9 +205,9 @@ namespace VideoBas
 		/// <returns></returns>
 		static ImageCodecInfo GetEncoder(ImageFormat format)
 		{
-			// Uses the decoder list; the JPEG entry's FormatID matches, and returns null if none
+			// Uses the encoder list; the JPEG entry's FormatID matches, and returns null if none
 			// does.
-			ImageCodecInfo[] codecs = ImageCodecInfo.GetImageDecoders();
+			ImageCodecInfo[] codecs = ImageCodecInfo.GetImageEncoders();
 			foreach (ImageCodecInfo codec in codecs)
 			{
 				if (codec.FormatID == format.Guid)
@@ -219,7 +230,7 @@ namespace VideoBas
 			if (recordingThread != null)
 			{
 				recordingEnabled = false;
-				// Waits for the thread to finish the frame it is encoding before the file can be
+				// Waits for the thread to write the frames still queued before the file can be
 				// closed.
 				recordingThread.Join();
 				recordingThread = null;
@@ -233,12 +244,14 @@ namespace VideoBas
 		/// <param name="waveFileName">Name of the wave file.</param>
 		public static void RecordAddAudio(string waveFileName)
 		{
-			// Appends the whole wave file after the frames and keeps its offset for the header.
+			// Appends the whole wave file after the frames and keeps its offset for the header;
+			// a recording takes one wave file.
 			if (File.Exists(waveFileName) && !hasAudio)
 			{
 				byte[] wavData = System.IO.File.ReadAllBytes(waveFileName);
 				audPointer = (UInt64)fs.Position;
 				fs.Write(wavData, 0, wavData.Length);
+				hasAudio = true;
 			}
 		}
 
