@@ -43,10 +43,11 @@ namespace RealtimeVideoProjector
                  new ThreadStart(
                  delegate() 
                  {
-                     // The controller process must already be running, because with no match the
-                     // array is empty and indexing it throws. Only the first match is watched,
-                     // polled once a second.
+                     // With no controller process running there is nothing to watch. Only the
+                     // first match is watched, polled once a second.
                      System.Diagnostics.Process[] runninginstance = System.Diagnostics.Process.GetProcessesByName("RealTime");
+                     if (runninginstance.Length == 0)
+                         return;
                      System.Diagnostics.Process realtime = runninginstance[0];
                      while (true) 
                      {

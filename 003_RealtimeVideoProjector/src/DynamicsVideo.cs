@@ -59,6 +59,7 @@ namespace RealtimeVideoProjector
         {
             if (_videoSource.ToLower().Contains(".rtv"))
             {
+                ReleaseFrames();
                 if (Settings.LoadInRam)
                 {
                     FileStream ms = new FileStream(_videoSource, FileMode.Open);
@@ -113,6 +114,7 @@ namespace RealtimeVideoProjector
                         _hasAudio = false;
 
                     ms.Close();
+                    _hasVideo = true;
                     ShowFrame(0);
                 }
                 else
@@ -200,10 +202,13 @@ namespace RealtimeVideoProjector
                 currentframe = p;
                 if (p < framecount)
                 {
+                    // The next offset ends a frame; the spare slots after the recorded frames hold
+                    // 0, so past the last one the frame shown stays.
                     if (data == null)
                     {
-                        int mylen = (int)(frames[p + 1] - frames[p]);
+                        if (p + 1 < frames.Length && frames[p + 1] > frames[p])
                         {
+                            int mylen = (int)(frames[p + 1] - frames[p]);
                             backbuffer = new BitmapImage();
                             backbuffer.BeginInit();
                             mystream.Seek(frames[p], SeekOrigin.Begin);
@@ -217,7 +222,7 @@ namespace RealtimeVideoProjector
                     else
                     {
 
-                        if (p + 1 < frames.Length)
+                        if (p + 1 < frames.Length && frames[p + 1] > frames[p])
                         {
                             int mylen = (int)(frames[p + 1] - frames[p]);
                             UnmanagedMemoryStream mUnmanaged = new UnmanagedMemoryStream(data + frames[p], mylen);
@@ -255,7 +260,7 @@ namespace RealtimeVideoProjector
                 if (vol < 0)
                     vol = 0;
                 if (musicPlayer != null)
-                    musicPlayer.Volume = value;
+                    musicPlayer.Volume = vol;
             }
         }
 
@@ -271,9 +276,9 @@ namespace RealtimeVideoProjector
                 if (bal > 1)
                     bal = 1;
                 if (bal < -1)
-                    bal = 0;
+                    bal = -1;
                 if (musicPlayer != null)
-                    musicPlayer.Balance = value;
+                    musicPlayer.Balance = bal;
             }
         }
 
@@ -342,12 +347,10 @@ namespace RealtimeVideoProjector
                         else
                         {
 
-                            Thread t=new Thread(()=>{
-                                while(!musicReady)
-                                    Thread.Sleep(100);
-                                });
-                            t.Start();
-                            t.Join();
+                            // MediaOpened sets musicReady on this UI thread, so its messages are
+                            // pumped while waiting.
+                            while (!musicReady)
+                                System.Windows.Forms.Application.DoEvents();
                             return musicDuration;
                         }
                     }
@@ -378,12 +381,10 @@ namespace RealtimeVideoProjector
                         else
                         {
 
-                            Thread t=new Thread(()=>{
-                                while(!musicReady)
-                                    Thread.Sleep(100);
-                                });
-                            t.Start();
-                            t.Join();
+                            // MediaOpened sets musicReady on this UI thread, so its messages are
+                            // pumped while waiting.
+                            while (!musicReady)
+                                System.Windows.Forms.Application.DoEvents();
                             return (int)musicDuration.TotalMilliseconds;
                         }
                     }
@@ -404,6 +405,10 @@ namespace RealtimeVideoProjector
                 int p = (int)(frames.Count() * pos);
                 if (p > framecount - 2)
                     p = framecount - 2;
+                // Past the recorded frames the spare slots hold 0: the last frame with a known end
+                // stands for them.
+                while (p > 0 && frames[p + 1] <= frames[p])
+                    p--;
                 if (data == null)
                 {
                     int mylen = (int)(frames[p + 1] - frames[p]);
@@ -418,6 +423,7 @@ namespace RealtimeVideoProjector
                             System.Drawing.Image b = System.Drawing.Image.FromStream(ms);
                             double ratio = (double)b.Width / (double)b.Height;
                             backup = new System.Drawing.Bitmap(b, (int)(height * ratio), height);
+                            b.Dispose();
                         }
                     }
                 }
@@ -432,6 +438,7 @@ namespace RealtimeVideoProjector
                         System.Drawing.Image b = System.Drawing.Image.FromStream(mUnmanaged);
                         double ratio = (double)b.Width / (double)b.Height;
                         backup = new System.Drawing.Bitmap(b, (int)(height * ratio), height);
+                        b.Dispose();
                     }
                 }
                 return backup;
@@ -481,13 +488,11 @@ namespace RealtimeVideoProjector
                 else
                 {
 
-                    Thread t=new Thread(()=>{
-                        while(!musicReady)
-                            Thread.Sleep(100);
-                        });
-                    t.Start();
-                    t.Join();
-                    musicPlayer.Position =new TimeSpan((long)(musicDuration.Ticks *pos));
+                    // MediaOpened sets musicReady on this UI thread, so its messages are pumped
+                    // while waiting.
+                    while (!musicReady)
+                        System.Windows.Forms.Application.DoEvents();
+                    musicPlayer.Position = TimeSpan.FromMilliseconds(pos);
                     if (!paused)
                         musicPlayer.Play();
                 }
@@ -495,8 +500,22 @@ namespace RealtimeVideoProjector
             _soundPaused = paused;
         }
 
+        /// <summary>
+        /// Frees the frames loaded into RAM and closes the streamed file.
+        /// </summary>
+        private unsafe void ReleaseFrames()
+        {
+            Marshal.FreeHGlobal(handle);
+            handle = IntPtr.Zero;
+            data = null;
+            if (mystream != null)
+                mystream.Close();
+            mystream = null;
+        }
+
         internal void Unload()
         {
+            ReleaseFrames();
             if (_hasAudio == false)
                 return;
             if (musicPlayer != null)

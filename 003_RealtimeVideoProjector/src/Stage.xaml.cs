@@ -76,7 +76,8 @@ namespace RealtimeVideoProjector
                 else
                 {
                     // A new track fills the stage, starts hidden at the canvas origin, and takes
-                    // its track value as the Z order, so higher bits draw on top.
+                    // half its track value as the Z order, so higher bits draw on top and the
+                    // highest stays positive.
                     Track tr = new Track(track);
                     tr.musicPanel = musicPanel;
                     tr.Width = this.ActualWidth;
@@ -84,7 +85,7 @@ namespace RealtimeVideoProjector
                     tr.Visibility = Visibility.Hidden;
                     tr.RenderTransform = null;
                     canvas.Children.Add(tr);
-                    tr.SetValue(Canvas.ZIndexProperty, (int)track);
+                    tr.SetValue(Canvas.ZIndexProperty, (int)(track >> 1));
                     tr.SetValue(Canvas.TopProperty, (double)(0));
                     tr.SetValue(Canvas.LeftProperty, (double)(0));
                     lookup.Add(track, tr);
@@ -136,7 +137,7 @@ namespace RealtimeVideoProjector
                     tr.Visibility = Visibility.Hidden;
                     tr.RenderTransform = null;
                     canvas.Children.Add(tr);
-                    tr.SetValue(Canvas.ZIndexProperty, (int)track);
+                    tr.SetValue(Canvas.ZIndexProperty, (int)(track >> 1));
                     tr.SetValue(Canvas.TopProperty, (double)(0));
                     tr.SetValue(Canvas.LeftProperty, (double)(0));
                     lookup.Add(track, tr);
@@ -156,6 +157,8 @@ namespace RealtimeVideoProjector
                 if (lookup.ContainsKey(track))
                 {
                     ((Track)(lookup[track])).AddLaserKey(id);
+                    if (!keyingTracks.Contains(track))
+                        keyingTracks.Add(track);
                 }
                 else
                 {
@@ -166,13 +169,12 @@ namespace RealtimeVideoProjector
                     tr.Visibility = Visibility.Hidden;
                     tr.RenderTransform = null;
                     canvas.Children.Add(tr);
-                    tr.SetValue(Canvas.ZIndexProperty, (int)track);
+                    tr.SetValue(Canvas.ZIndexProperty, (int)(track >> 1));
                     tr.SetValue(Canvas.TopProperty, (double)(0));
                     tr.SetValue(Canvas.LeftProperty, (double)(0));
                     lookup.Add(track, tr);
                     tr.transformData = new TransformData();
-                    // Only tracks created here are added to keyingTracks; a laser key added to an
-                    // existing track is not masked by the timer or SetKeyingBuffer.
+                    // A track with a laser key is masked by the timer and SetKeyingBuffer.
                     keyingTracks.Add(track);
 
 
@@ -322,25 +324,25 @@ namespace RealtimeVideoProjector
                         transformData.Reset();
                         ((FrameworkElement)lookup[trackMask]).RenderTransform = new MatrixTransform(transformData.MakeMatrix());
                     }
-                    else if ((transformData.affectedByEvent & (Event.Blur)) != 0)
+                    if ((transformData.affectedByEvent & (Event.Blur)) != 0)
                     {
                         ((BlurEffect)((FrameworkElement)lookup[trackMask]).Effect).Radius = 0;
                     }
-                    else if ((transformData.affectedByEvent & (Event.Volume)) != 0)
+                    if ((transformData.affectedByEvent & (Event.Volume)) != 0)
                     {
-                        if (lookup[trackMask].GetType() == typeof(DynamicsVideo))
+                        if (lookup[trackMask].GetType() == typeof(Track))
                         {
                             ((Track)(lookup[trackMask])).Volume = 1;
                         }
                     }
-                    else if ((transformData.affectedByEvent & (Event.Balance)) != 0)
+                    if ((transformData.affectedByEvent & (Event.Balance)) != 0)
                     {
-                        if (lookup[trackMask].GetType() == typeof(DynamicsVideo))
+                        if (lookup[trackMask].GetType() == typeof(Track))
                         {
                             ((Track)(lookup[trackMask])).Balance = 0;
                         }
                     }
-                    else if ((transformData.affectedByEvent & (Event.Alpha)) != 0)
+                    if ((transformData.affectedByEvent & (Event.Alpha)) != 0)
                     {
                         ((FrameworkElement)lookup[trackMask]).Opacity = (1);
                     }
@@ -362,34 +364,34 @@ namespace RealtimeVideoProjector
                     if (transformData != null && transformData.affectedByEvent != 0)
                     {
 
-                        // Only the first flagged property in this order is reset (matrix, blur,
-                        // volume, balance, alpha); the whole flag word is then cleared either way.
+                        // Every flagged property is reset (matrix, blur, volume, balance, alpha),
+                        // then the whole flag word is cleared.
                         if ((transformData.affectedByEvent & (Event.Matrix)) != 0)
                         {
                             transformData.Reset();
                             ((FrameworkElement)lookup[track]).RenderTransform = new MatrixTransform(transformData.MakeMatrix());
                         }
-                        else if ((transformData.affectedByEvent & (Event.Blur)) != 0)
+                        if ((transformData.affectedByEvent & (Event.Blur)) != 0)
                         {
                             ((BlurEffect)((FrameworkElement)lookup[track]).Effect).Radius = 0;
                         }
-                        else if ((transformData.affectedByEvent & (Event.Volume)) != 0)
+                        if ((transformData.affectedByEvent & (Event.Volume)) != 0)
                         {
-                            // Volume and balance are only reset when the stored object's exact
-                            // runtime type is DynamicsVideo; subclasses do not match.
-                            if (lookup[track].GetType() == typeof(DynamicsVideo))
+                            // Volume and balance are reset through the Track, which hands them
+                            // on to its playing video.
+                            if (lookup[track].GetType() == typeof(Track))
                             {
                                 ((Track)(lookup[track])).Volume = 1;
                             }
                         }
-                        else if ((transformData.affectedByEvent & (Event.Balance)) != 0)
+                        if ((transformData.affectedByEvent & (Event.Balance)) != 0)
                         {
-                            if (lookup[track].GetType() == typeof(DynamicsVideo))
+                            if (lookup[track].GetType() == typeof(Track))
                             {
                                 ((Track)(lookup[track])).Balance = 0;
                             }
                         }
-                        else if ((transformData.affectedByEvent & (Event.Alpha)) != 0)
+                        if ((transformData.affectedByEvent & (Event.Alpha)) != 0)
                         {
                             ((FrameworkElement)lookup[track]).Opacity = (1);
                         }
@@ -478,12 +480,13 @@ namespace RealtimeVideoProjector
                 if (lookup.ContainsKey(track))
                 {
                     ((Track)(lookup[track])).UnloadVideo(id);
-                    // Once a track holds no clips it is removed from the canvas and the lookup, so
-                    // the next load creates it anew.
+                    // Once a track holds no clips it is removed from the canvas, the lookup and the
+                    // keying tracks, so the next load creates it anew.
                     if (((Track)(lookup[track])).Count() == 0)
                     {
                         canvas.Children.Remove((FrameworkElement)((Track)lookup[track]));
                         lookup.Remove(track);
+                        keyingTracks.Remove(track);
                     }
                 }
             }));
@@ -714,7 +717,7 @@ namespace RealtimeVideoProjector
                     tr.Visibility = Visibility.Hidden;
                     tr.RenderTransform = null;
                     canvas.Children.Add(tr);
-                    tr.SetValue(Canvas.ZIndexProperty, (int)mask2);
+                    tr.SetValue(Canvas.ZIndexProperty, (int)(mask2 >> 1));
                     tr.SetValue(Canvas.TopProperty, (double)(0));
                     tr.SetValue(Canvas.LeftProperty, (double)(0));
                     lookup.Add(mask2, tr);
@@ -817,10 +820,11 @@ namespace RealtimeVideoProjector
 
             this.Dispatcher.Invoke(new Action(() =>
             {
-                foreach (uint track in activeTracks)
                 {
-                    // The body runs once per active track; with no active tracks nothing is
-                    // cleared.
+                    // Each video lets go of its frames and file before the tracks are dropped.
+                    foreach (Track tr in lookup.Values)
+                        foreach (FrameworkElement x in tr.Contents.Children)
+                            if (x.GetType() == typeof(DynamicsVideo)) ((DynamicsVideo)x).Unload();
                     lookup.Clear();
                     if (musicPanel != null)
                     {
