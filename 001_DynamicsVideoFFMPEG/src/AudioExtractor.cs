@@ -5,7 +5,7 @@ namespace Dynamics.Video.FFMPEG {
 	public class AudioExtractor : IDisposable {
 		public AudioExtractor() {
 			// Registers FFmpeg's formats and codecs so later decoding calls can find them.
-			Module1.av_register_all();
+			FFmpeg.av_register_all();
 		}
 		private void ds() {
 		}

@@ -5,7 +5,7 @@ using System;
 using System.Runtime.InteropServices;
 
 namespace Dynamics.Video.FFMPEG {
-	internal static class Module1 {
+	internal static class FFmpeg {
 		[DllImport("libavformat.so.59")]
 		private static extern IntPtr av_demuxer_iterate(ref IntPtr opaque);
 
