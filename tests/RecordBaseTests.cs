@@ -19,13 +19,20 @@ namespace RealtimeVideoProjector.Tests
         /// </summary>
         private static byte[] Record(string rtv, int frames, int expectedLengthMS, bool paced, string wav)
         {
+            var dialogClosed = new ManualResetEventSlim();
             var answer = new Thread(() =>
             {
-                Process.Start("xdotool", "search --sync --onlyvisible --name Save windowfocus --sync type --delay 20 \"" + rtv + "\"").WaitForExit();
-                Process.Start("xdotool", "key --delay 200 Return").WaitForExit();
+                // Keys sent before the name box has focus are lost, so the dialog is answered each
+                // second until it closes; ctrl+a replaces what an earlier answer typed.
+                while (!dialogClosed.Wait(1000))
+                {
+                    Process.Start("xdotool", "search --onlyvisible --name Save windowfocus --sync key ctrl+a type --delay 20 \"" + rtv + "\"").WaitForExit();
+                    Process.Start("xdotool", "key --delay 200 Return").WaitForExit();
+                }
             });
             answer.Start();
             RecordBase.InitializeShowCapture(width, height, expectedLengthMS);
+            dialogClosed.Set();
             answer.Join();
             RecordBase.RecordStart();
             int[] pixels = Enumerable.Repeat(unchecked((int)0xFF3366CC), width * height).ToArray();
