@@ -69,14 +69,14 @@ namespace VideoBas
 		/// </summary>
 		private static void CheckProcess()
 		{
-			Process[] p = null;
+			Process[] processes;
 			do
 			{
-				p = Process.GetProcessesByName("RealtimeVideoProjector");
+				processes = Process.GetProcessesByName("RealtimeVideoProjector");
 
 				// Each running projector is asked to exit via its service and given about 1.5
 				// seconds; if that call throws, the process is killed.
-				foreach (Process pp in p)
+				foreach (Process process in processes)
 				{
 					try
 					{
@@ -96,7 +96,7 @@ namespace VideoBas
 					{
 						try
 						{
-							pp.Kill();
+							process.Kill();
 						}
 						catch
 						{
@@ -105,18 +105,18 @@ namespace VideoBas
 					}
 				}
 
-			} while ((p=Process.GetProcessesByName("RealtimeVideoProjector")).Length > 0);
+			} while ((processes=Process.GetProcessesByName("RealtimeVideoProjector")).Length > 0);
 
 			string loc = Assembly.GetExecutingAssembly().Location;
 			loc = Path.GetDirectoryName(loc);
 			
-			ProcessStartInfo pp2 = new ProcessStartInfo();
-            pp2.FileName = Path.Combine(loc, "RealtimeVideoProjector.exe");
-			if (File.Exists(pp2.FileName))
+			ProcessStartInfo startInfo = new ProcessStartInfo();
+            startInfo.FileName = Path.Combine(loc, "RealtimeVideoProjector.exe");
+			if (File.Exists(startInfo.FileName))
 			{
 				// The argument "local" is passed to the started projector.
-				pp2.Arguments = "local";
-				LocalProcess=Process.Start(pp2);
+				startInfo.Arguments = "local";
+				LocalProcess=Process.Start(startInfo);
 				int num=0;
 				// Pings the new process up to five times, one second apart, before reporting no
 				// connection.
@@ -128,12 +128,11 @@ namespace VideoBas
 					try
 					{
 						//WAIT FOR STARTUP and connection
-						EndpointAddress address = null;
 						string EndPoint = "net.pipe://localhost/RealtimeVideoProjectorService";
 						NetNamedPipeBinding NamedPipeBinding = new NetNamedPipeBinding();
 						pipeFactory = new ChannelFactory<IVideoProjectorService>(NamedPipeBinding);
 						// Specify the address of the service
-						address = new EndpointAddress(EndPoint);
+						EndpointAddress address = new EndpointAddress(EndPoint);
 
 						// Instantiate the interface of the service
 						var instance = pipeFactory.CreateChannel(address);
@@ -167,19 +166,15 @@ namespace VideoBas
 		/// Creates a client instance for communication
 		/// </summary>
 		/// <returns></returns>
-		internal static IVideoProjectorService CreateServiceInstance(string p)
+		internal static IVideoProjectorService CreateServiceInstance(string endPoint)
 		{
-			ChannelFactory<IVideoProjectorService> pipeFactory = null;
-			EndpointAddress address = null;
-			string EndPoint = p;
 			NetNamedPipeBinding NamedPipeBinding = new NetNamedPipeBinding();
-			pipeFactory = new ChannelFactory<IVideoProjectorService>(NamedPipeBinding);
+			ChannelFactory<IVideoProjectorService> pipeFactory = new ChannelFactory<IVideoProjectorService>(NamedPipeBinding);
 			// Specify the address of the service
-			address = new EndpointAddress(EndPoint);
+			EndpointAddress address = new EndpointAddress(endPoint);
 
 			// Instantiate the interface of the service
-			var instance = pipeFactory.CreateChannel(address);
-			return instance;
+			return pipeFactory.CreateChannel(address);
 		}
 		#endregion
 
@@ -363,7 +358,7 @@ namespace VideoBas
 			else
 				handle = -1;
 			// Fixed half-second pause after each load before returning the handle.
-			System.Threading.Thread.Sleep(500);
+			Thread.Sleep(500);
 			return handle;
 		}
 
@@ -406,7 +401,7 @@ namespace VideoBas
 				handle = localprojector.StageReLoadVideo(track, id, file);
 			else
 				handle = -1;
-			System.Threading.Thread.Sleep(500);
+			Thread.Sleep(500);
 			if (localprojector != null) localprojector.UpdateStrip(track, id);
 			return handle;
 		}

@@ -40,7 +40,7 @@ namespace VideoBas
 		private static ulong[] pointers;
 		private static ulong audPointer;
 		private static EncoderParameters myEncoderParameters;
-		private static ImageCodecInfo jgpEncoder;
+		private static ImageCodecInfo jpgEncoder;
 		private static int currentFrame;
 		private static DateTime start;
 		private static DateTime lastframe;
@@ -93,11 +93,11 @@ namespace VideoBas
 			q = new ConcurrentQueue<IntPtr>();
 
 			recordingThread = new Thread(ThreadFunc);
-			SaveFileDialog saveFileDialog1 = new SaveFileDialog();
-			saveFileDialog1.Filter = "Realtime-Video-File(*.rtv)|*.rtv";
-			while (saveFileDialog1.ShowDialog() != DialogResult.OK) ;
+			SaveFileDialog saveFileDialog = new SaveFileDialog();
+			saveFileDialog.Filter = "Realtime-Video-File(*.rtv)|*.rtv";
+			while (saveFileDialog.ShowDialog() != DialogResult.OK) ;
 
-			fs = new FileStream(saveFileDialog1.FileName, FileMode.Create);
+			fs = new FileStream(saveFileDialog.FileName, FileMode.Create);
 			framerate = 25;
 			// With 25 fps the integer division gives 40 ms per frame.
 			msPerFrame = 1000 / (int)framerate;
@@ -121,11 +121,9 @@ namespace VideoBas
 			fs.Write(zeroPtr, 0, 8);
 
 			lastframe = DateTime.Now;
-			jgpEncoder = GetEncoder(ImageFormat.Jpeg);
-			System.Drawing.Imaging.Encoder myEncoder = System.Drawing.Imaging.Encoder.Quality;
+			jpgEncoder = GetEncoder(ImageFormat.Jpeg);
 			myEncoderParameters = new EncoderParameters(1);
-			EncoderParameter myEncoderParameter = new EncoderParameter(myEncoder, 80L);
-			myEncoderParameters.Param[0] = myEncoderParameter;
+			myEncoderParameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, 80L);
 
 
 			// Ten frame slots of width*height*16 bytes each, four times the 4 bytes per pixel the
@@ -133,7 +131,7 @@ namespace VideoBas
 			bufferBase = Marshal.AllocHGlobal(width * height * 4 * 4 * 10);//Allocate space for storing 10 frames 
 
 			imageBuffers = new IntPtr[10];
-			for (int i = 0; i < 10; i++)
+			for (int i = 0; i < imageBuffers.Length; i++)
 			{
 				imageBuffers[i] = bufferBase + width * height * 4 * 4 * i;
 			}
@@ -186,7 +184,7 @@ namespace VideoBas
 					}
 
 					bmp.UnlockBits(data);
-					bmp.Save(fs, jgpEncoder, myEncoderParameters);
+					bmp.Save(fs, jpgEncoder, myEncoderParameters);
 					bmp.Dispose();
 					currentFrame++;
 					Debug.WriteLine("+");
@@ -248,7 +246,7 @@ namespace VideoBas
 			// a recording takes one wave file.
 			if (File.Exists(waveFileName) && !hasAudio)
 			{
-				byte[] wavData = System.IO.File.ReadAllBytes(waveFileName);
+				byte[] wavData = File.ReadAllBytes(waveFileName);
 				audPointer = (UInt64)fs.Position;
 				fs.Write(wavData, 0, wavData.Length);
 				hasAudio = true;
@@ -266,7 +264,7 @@ namespace VideoBas
 		{
 			// Cycles through the ten slots; an eleventh frame handed out before the first is
 			// encoded overwrites it.
-			if (bufferIndex > 9) bufferIndex = 0;
+			if (bufferIndex >= imageBuffers.Length) bufferIndex = 0;
 			return imageBuffers[bufferIndex++];
 		}
 		/// <summary>
@@ -301,20 +299,17 @@ namespace VideoBas
 					var lastLength = lastframe - start;
 					// Actual rate is recomputed from elapsed time and frame count, e.g. 400 frames
 					// over 20000 ms give 20 fps. With no frames it divides by zero.
-					framerate = 1000 / ((float)lastLength.TotalMilliseconds / (float)currentFrame);
+					framerate = 1000 / ((float)lastLength.TotalMilliseconds / currentFrame);
 
 					fs.Write(BitConverter.GetBytes(framerate), 0, 4);
 					// Skips the 4-byte framerate and the 4-byte slot count, which stays unchanged.
 					fs.Seek(8, SeekOrigin.Begin);
-					var zeroPtr = BitConverter.GetBytes((UInt64)0);
 					for (int i = 0; i < pointers.Length; i++)
 					{
-						zeroPtr = BitConverter.GetBytes((UInt64)pointers[i]);
-						fs.Write(zeroPtr, 0, 8);
+						fs.Write(BitConverter.GetBytes(pointers[i]), 0, 8);
 					}
 					//Write audio pointer
-					zeroPtr = BitConverter.GetBytes((UInt64)audPointer);
-					fs.Write(zeroPtr, 0, 8);
+					fs.Write(BitConverter.GetBytes(audPointer), 0, 8);
 
 
 					fs.Close();
@@ -322,7 +317,7 @@ namespace VideoBas
 					// The native frame memory is freed only after the file is closed; the pointers
 					// handed out earlier become invalid.
 					Marshal.FreeHGlobal(bufferBase);
-					for (int i = 0; i < 10; i++)
+					for (int i = 0; i < imageBuffers.Length; i++)
 					{
 						imageBuffers[i] = IntPtr.Zero;
 					}
