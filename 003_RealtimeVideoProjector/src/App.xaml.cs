@@ -58,7 +58,7 @@ namespace RealtimeVideoProjector
                                  App.Current.Shutdown();
                              }));
                          }
-                         System.Threading.Thread.Sleep(1000);
+                         Thread.Sleep(1000);
                      }
 
                  }

@@ -52,7 +52,7 @@ namespace RealtimeVideoProjector
         private static void Apply(RealTimeVideoSettings setting)
         {
             StageSetScreen(setting.Montitor, setting.windowed, IntPtr.Zero);
-            stage.ShowBoder(setting.showBorder);
+            stage.ShowBorder(setting.showBorder);
             stage.StageSettings(setting.rotation, setting.screwX, setting.screwY, setting.width, setting.height, setting.shiftX, setting.shiftY);
         }
 
@@ -140,7 +140,7 @@ namespace RealtimeVideoProjector
         public static void ShowBorder(bool enabled)
         {
             Settings.ShowBorder = enabled;
-            stage.ShowBoder(enabled);
+            stage.ShowBorder(enabled);
         }
 
         public static void SetStageSettings(double rotate, double screwX, double screwY, double scaleX, double scaleY, double transformX, double transformY)

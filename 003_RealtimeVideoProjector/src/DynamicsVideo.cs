@@ -34,9 +34,9 @@ namespace RealtimeVideoProjector
         uint _trackinfo;
         int audioLenMS = 0;
 
-        System.Windows.Controls.MediaElement musicPlayer = null;
+        MediaElement musicPlayer = null;
         bool musicReady = false;
-        System.Drawing.Bitmap _staticThumpImage;
+        System.Drawing.Bitmap _staticThumbImage;
         TimeSpan musicDuration = new TimeSpan();
         public System.Windows.Controls.Panel musicPanel;
         bool _soundPaused = false;
@@ -62,64 +62,62 @@ namespace RealtimeVideoProjector
                 ReleaseFrames();
                 if (Settings.LoadInRam)
                 {
-                    FileStream ms = new FileStream(_videoSource, FileMode.Open);
+                    FileStream video = new FileStream(_videoSource, FileMode.Open);
                     byte[] framerate = new byte[4];
                     byte[] offset = new byte[8];
 
-                    handle = Marshal.AllocHGlobal((int)ms.Length);
+                    handle = Marshal.AllocHGlobal((int)video.Length);
                     data = (byte*)handle.ToPointer();
-                    UnmanagedMemoryStream m = new UnmanagedMemoryStream(data, ms.Length);
 
                     int cnt;
                     byte[] buffer = new byte[65535];
                     IntPtr ip = handle;
-                    while ((cnt = ms.Read(buffer, 0, 65535)) > 0)
+                    while ((cnt = video.Read(buffer, 0, 65535)) > 0)
                     {
                         Marshal.Copy(buffer, 0, ip, cnt);
                         ip = ip + cnt;
                     }
 
-                    ms.Seek(0, SeekOrigin.Begin); 
-                    ms.Read(framerate, 0, 4);
+                    video.Seek(0, SeekOrigin.Begin); 
+                    video.Read(framerate, 0, 4);
                     fps = BitConverter.ToSingle(framerate, 0);
-                    ms.Read(framerate, 0, 4);
+                    video.Read(framerate, 0, 4);
                     framecount = BitConverter.ToInt32(framerate, 0);
                     frames = new long[framecount];
 
                     for (int i = 0; i < framecount; i++)
                     {
-                        ms.Read(offset, 0, 8);
+                        video.Read(offset, 0, 8);
                         frames[i] = (long)BitConverter.ToUInt64(offset, 0);
                     }
-                    ms.Read(offset, 0, 8);
+                    video.Read(offset, 0, 8);
                     long AudioOffset = (long)BitConverter.ToUInt64(offset, 0);
                     if (AudioOffset != 0)
                     {
                         _hasAudio = true;
-                        ms.Seek(AudioOffset, SeekOrigin.Begin);
-                        string pp = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-                        pp = System.IO.Path.Combine(pp, "tmp_" + _trackinfo + ".wav");
-                        FileStream fs = System.IO.File.Open(pp, FileMode.Create);
+                        video.Seek(AudioOffset, SeekOrigin.Begin);
+                        string wavFile = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "tmp_" + _trackinfo + ".wav");
+                        FileStream fs = File.Open(wavFile, FileMode.Create);
                         byte[] buff = new byte[1024];
                         int cntff;
-                        while ((cntff = ms.Read(buff, 0, 1024)) > 0)
+                        while ((cntff = video.Read(buff, 0, 1024)) > 0)
                         {
                             fs.Write(buff, 0, cntff);
                         }
                         fs.Flush();
                         fs.Close();
-                        PrepareAudio(pp);
+                        PrepareAudio(wavFile);
                     }
                     else
                         _hasAudio = false;
 
-                    ms.Close();
+                    video.Close();
                     _hasVideo = true;
                     ShowFrame(0);
                 }
                 else
                 {
-                    mystream = (Stream)new FileStream(_videoSource, FileMode.Open);
+                    mystream = new FileStream(_videoSource, FileMode.Open);
                     byte[] framerate = new byte[4];
                     byte[] offset = new byte[8];
 
@@ -158,8 +156,8 @@ namespace RealtimeVideoProjector
 
 
                 System.Drawing.Bitmap b = new System.Drawing.Bitmap(_videoSource);
-                double ratio = (double)b.Width / (double)b.Height;
-                _staticThumpImage = new System.Drawing.Bitmap(b, (int)(100 * ratio), 100);
+                double ratio = (double)b.Width / b.Height;
+                _staticThumbImage = new System.Drawing.Bitmap(b, (int)(100 * ratio), 100);
                 b.Dispose();
                 _hasStaticImage = true;
             }
@@ -175,11 +173,11 @@ namespace RealtimeVideoProjector
 
         private void PrepareAudio(string file)
         {
-            musicPlayer = new System.Windows.Controls.MediaElement();
+            musicPlayer = new MediaElement();
             this.musicPanel.Children.Add(musicPlayer);
             musicPlayer.Volume = 0;
-            musicPlayer.LoadedBehavior = System.Windows.Controls.MediaState.Manual;
-            musicPlayer.MediaOpened += new RoutedEventHandler(ele_MediaOpened);
+            musicPlayer.LoadedBehavior = MediaState.Manual;
+            musicPlayer.MediaOpened += new RoutedEventHandler(musicPlayer_MediaOpened);
             musicPlayer.Visibility = System.Windows.Visibility.Hidden;
             musicPlayer.BeginInit();
             musicPlayer.Source = new Uri(file);
@@ -187,7 +185,7 @@ namespace RealtimeVideoProjector
             musicPlayer.Play();
         }
 
-        void ele_MediaOpened(object sender, RoutedEventArgs e)
+        void musicPlayer_MediaOpened(object sender, RoutedEventArgs e)
         {
             musicReady = true;
             musicDuration = musicPlayer.NaturalDuration.TimeSpan;
@@ -302,8 +300,8 @@ namespace RealtimeVideoProjector
             {
                 if (_hasVideo)
                 {
-                    int promille = (int)(value.TotalMilliseconds / frameDur);
-                    ShowFrame(promille);
+                    int frame = (int)(value.TotalMilliseconds / frameDur);
+                    ShowFrame(frame);
                 }
                 if (_hasAudio)
                 {
@@ -331,11 +329,9 @@ namespace RealtimeVideoProjector
         {
             get
             {
-                double d;
                 if (_hasVideo)
                 {
-                    d = framecount * frameDur;
-                    return TimeSpan.FromMilliseconds(d);
+                    return TimeSpan.FromMilliseconds(framecount * frameDur);
                 }
 
 
@@ -365,11 +361,9 @@ namespace RealtimeVideoProjector
         {
             get
             {
-                int d;
                 if (_hasVideo)
                 {
-                    d = framecount;
-                    return d;
+                    return framecount;
                 }
 
 
@@ -421,7 +415,7 @@ namespace RealtimeVideoProjector
                         using (MemoryStream ms = new MemoryStream(copybuffer))
                         {
                             System.Drawing.Image b = System.Drawing.Image.FromStream(ms);
-                            double ratio = (double)b.Width / (double)b.Height;
+                            double ratio = (double)b.Width / b.Height;
                             backup = new System.Drawing.Bitmap(b, (int)(height * ratio), height);
                             b.Dispose();
                         }
@@ -436,7 +430,7 @@ namespace RealtimeVideoProjector
                         UnmanagedMemoryStream mUnmanaged = new UnmanagedMemoryStream(data + frames[p], mylen);
 
                         System.Drawing.Image b = System.Drawing.Image.FromStream(mUnmanaged);
-                        double ratio = (double)b.Width / (double)b.Height;
+                        double ratio = (double)b.Width / b.Height;
                         backup = new System.Drawing.Bitmap(b, (int)(height * ratio), height);
                         b.Dispose();
                     }
@@ -445,14 +439,14 @@ namespace RealtimeVideoProjector
             }
             if (_hasStaticImage)
             {
-                double ratio = (double)_staticThumpImage.Width / (double)_staticThumpImage.Height;
-                System.Drawing.Bitmap backup = new System.Drawing.Bitmap(_staticThumpImage, (int)(height * ratio), height);
+                double ratio = (double)_staticThumbImage.Width / _staticThumbImage.Height;
+                System.Drawing.Bitmap backup = new System.Drawing.Bitmap(_staticThumbImage, (int)(height * ratio), height);
                 return backup;
             }
             if (_hasAudio)
             {
-                System.Drawing.Bitmap m = RealtimeVideoProjector.Properties.Resources.note;
-                double ratio = (double)m.Width / (double)m.Height;
+                System.Drawing.Bitmap m = Properties.Resources.note;
+                double ratio = (double)m.Width / m.Height;
                 System.Drawing.Bitmap backup = new System.Drawing.Bitmap(m, (int)(height * ratio), height);
                 m.Dispose();
                 return backup;
@@ -467,9 +461,9 @@ namespace RealtimeVideoProjector
                 BitmapEncoder enc = new BmpBitmapEncoder();
                 enc.Frames.Add(BitmapFrame.Create(bitmapImage));
                 enc.Save(outStream);
-                System.Drawing.Bitmap thumpnail = new System.Drawing.Bitmap(outStream);
+                System.Drawing.Bitmap thumbnail = new System.Drawing.Bitmap(outStream);
 
-                return thumpnail;
+                return thumbnail;
             }
         }
 

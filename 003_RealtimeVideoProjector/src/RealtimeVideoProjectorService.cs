@@ -312,32 +312,32 @@ namespace RealtimeVideoProjector
 
         public RealTimeVideoSettings GetSettings()
         {
-            return(global::RealtimeVideoProjector.Base.GetSettings());
+            return(Base.GetSettings());
         }
 
         public void CommitSettings()
         {
-            global::RealtimeVideoProjector.Base.CommitSettings();
+            Base.CommitSettings();
         }
 
         public void PreviewSettings(RealTimeVideoSettings setting)
         {
-            global::RealtimeVideoProjector.Base.PreviewSettings(setting);
+            Base.PreviewSettings(setting);
         }
         public void SetFriendlyName(string newName)
         {
-            global::RealtimeVideoProjector.Base.SetFriendlyName(newName);
+            Base.SetFriendlyName(newName);
         }
 
 
         public void StageSetKeyingBuffer(LaserPoint[] p)
         {
-            global::RealtimeVideoProjector.Base.StageSetKeyingBuffer(p);
+            Base.StageSetKeyingBuffer(p);
         }
 
         public byte[] GetThumpnail(int track, Guid guid, double pos, int height)
         {
-            return global::RealtimeVideoProjector.Base.GetThumpnail(track, guid, pos, height);
+            return Base.GetThumpnail(track, guid, pos, height);
         }
 
         public void StageClear()

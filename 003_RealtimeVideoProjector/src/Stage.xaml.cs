@@ -484,7 +484,7 @@ namespace RealtimeVideoProjector
                     // keying tracks, so the next load creates it anew.
                     if (((Track)(lookup[track])).Count() == 0)
                     {
-                        canvas.Children.Remove((FrameworkElement)((Track)lookup[track]));
+                        canvas.Children.Remove((Track)lookup[track]);
                         lookup.Remove(track);
                         keyingTracks.Remove(track);
                     }
@@ -598,11 +598,11 @@ namespace RealtimeVideoProjector
             }));
         }
 
-        internal void ShowBoder(bool p)
+        internal void ShowBorder(bool enabled)
         {
             this.Dispatcher.BeginInvoke(new Action(() =>
             {
-                if (p)
+                if (enabled)
                 {
 
                     stageBorder.BorderBrush = new SolidColorBrush(Colors.White); ;
@@ -674,7 +674,7 @@ namespace RealtimeVideoProjector
                 {
                     tr.Width = canvas.ActualWidth;
                     tr.Height = canvas.ActualHeight;
-                    ((Track)tr).SizeChange((SizeChangedEventArgs)e, canvas, bounds);
+                    ((Track)tr).SizeChange(e, canvas, bounds);
                 }
             }
 
@@ -695,7 +695,7 @@ namespace RealtimeVideoProjector
 
         #region DateAccess
 
-        internal bool CheckDragVideo(uint p, uint p2)
+        internal bool CheckDragVideo(uint track, uint newtrack)
         {
             return true;
         }

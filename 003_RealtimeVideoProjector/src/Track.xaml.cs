@@ -95,7 +95,7 @@ namespace RealtimeVideoProjector
         
 
         internal TransformData transformData;
-        public System.Windows.Controls.Canvas musicPanel;
+        public Canvas musicPanel;
 
         public Track(uint tracknumber)
         {
@@ -299,8 +299,7 @@ namespace RealtimeVideoProjector
             {
                 if (lookup[id].GetType() == typeof(DynamicsVideo))
                 {
-                    DynamicsVideo x = ((DynamicsVideo)lookup[id]);
-                    x.Frame = frame;
+                    ((DynamicsVideo)lookup[id]).Frame = frame;
                 }
             }
         }
